@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Drawing.Imaging;
+using dorvetra;
 
 /* TrackEditorForm: Dialog window with form elements filled out so the user
  * can read and modify the track's contents, including title, artist, and
@@ -1088,10 +1089,10 @@ class TrackEditorForm : Form
 
 		if (ofd.ShowDialog() == DialogResult.OK)
 		{
-			// The new bitmap is always square at the database's art size in 16-bit RGB565,
-			// whatever the source image's size or format. DrawImage stretches the file to fill it,
-			// so a 600x400 picture loses its aspect ratio.
-			Bitmap b = new Bitmap(iPodDB.ArtDimension, iPodDB.ArtDimension, PixelFormat.Format16bppRgb565);
+			// The new bitmap is always square at the database's art size in 32 bits, whatever the
+			// source image's size or format; it is reduced to RGB565 when the .ithmb is written.
+			// DrawImage stretches the file to fill it, so a 600x400 picture loses its aspect ratio.
+			Bitmap b = new Bitmap(iPodDB.ArtDimension, iPodDB.ArtDimension, PixelFormat.Format32bppArgb);
 			try
 			{
 				// Any failure to open or decode the chosen file lands in the catch below. The

@@ -2,7 +2,7 @@ using System;
 using System.Text;
 using System.IO;
 
-namespace DorveTra
+namespace dorvetra
 {
     /// <summary>
     /// Album record (mhia) with up to three string children. Length, the child count and the dump

@@ -109,12 +109,9 @@ namespace dorvetra
             get
             {
                 uint nLength = nHeaderLength;
-                if (Title != null)
-                {
-                    // A string mhod is 40 bytes of header plus UTF-16 text, so "Rock" adds 40 + 4
-                    // * 2 = 48 bytes.
-                    nLength += (uint)(40 + Title.Length * 2);
-                }
+                // A string mhod is 40 bytes of header plus UTF-16 text, so "Rock" adds 40 + 4 * 2
+                // = 48 bytes. BinaryDump writes a null or empty title as "Untitled playlist".
+                nLength += (uint)(40 + (String.IsNullOrEmpty(Title) ? "Untitled playlist" : Title).Length * 2);
 
                 // Must stay in step with BinaryDump: the master writes one column-index mhod per
                 // nMHOD52List entry and one jump table per nMHOD53List entry.
@@ -500,7 +497,7 @@ namespace dorvetra
                             nTotalCount = Tracks.IndexOf(
                             Tracks.Find(delegate(iPodTrackItem Item)
                             {
-                                return (Item.GetFirstSortChar(nSortBy) == cTemp);
+                                return (Char.ToUpperInvariant(Item.GetFirstSortChar(nSortBy)) == cTemp);
                             }));
                         }
                         BW.Write(nTotalCount);
@@ -531,9 +528,9 @@ namespace dorvetra
             Hashtable Counts = new Hashtable();
             foreach (iPodTrackItem Track in RootDB.Tracks)
             {
-                cFirst = Track.GetFirstSortChar(nSortBy);
-                // Anything outside A to Z is counted under '0'. Lowercase letters also land here,
-                // unless GetFirstSortChar upper-cases them.
+                // Upper-cased, so that a lowercase letter counts under its letter as it sorts.
+                cFirst = Char.ToUpperInvariant(Track.GetFirstSortChar(nSortBy));
+                // Anything outside A to Z is counted under '0'.
                 if (cFirst < 'A' || cFirst > 'Z')
                 {
                     cFirst = '0';

@@ -3,7 +3,7 @@ using System.Text;
 using System.IO;
 using TagLib;
 
-namespace DorveTra
+namespace dorvetra
 {
     /// <summary>
     /// Track record (mhit) of the music database: header fields plus one string child (mhod) per
