@@ -253,6 +253,6 @@ class MainForm : Form
 	private void buSave_Click(object sender, EventArgs e)
 	{
 		iPodDB.Save();
-		lbStatus.Text = "Saved to the iPod at " + iPodDB.ControlPath;
+		lbStatus.Text = "Saved to the iPod.";
 	}
 }

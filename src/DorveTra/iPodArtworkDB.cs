@@ -17,7 +17,7 @@ namespace dorvetra
     {
         #region Variables
         private iPodDatabase RootDB;
-        private uint nFormatID; // Format of the images the iPod holds, e.g. 1028 for 100 x 100
+        private uint nFormatID; // Format of the images the iPod holds, e.g. 1028 for 100 x 100; 0 until known
         #endregion
         #region Basic methods
 
@@ -29,11 +29,15 @@ namespace dorvetra
         public iPodArtworkDB(iPodDatabase DB)
         {
             RootDB = DB;
-            nFormatID = 1028;
-            RootDB.ArtDimension = 100;
             if (File.Exists(ArtworkFolder + "\\ArtworkDB"))
             {
                 LoadFromFile();
+            }
+            // With no image read, the iPod's art is 100 x 100 (format 1028).
+            if (nFormatID == 0)
+            {
+                nFormatID = 1028;
+                RootDB.ArtDimension = 100;
             }
         }
         #endregion
@@ -50,14 +54,12 @@ namespace dorvetra
         #region Infrastructure
 
         /// <summary>
-        /// Parses the mhfd and the image list in its type-1 mhsd. The first mhni read sets the
-        /// format; mhnis of other formats are passed over.
+        /// Parses the mhfd and the mhii of the image list in its type-1 mhsd.
         /// </summary>
         private void LoadFromFile()
         {
             // Images already read, by their .ithmb file and offset, so that tracks share them.
             Dictionary<string, Bitmap> Images = new Dictionary<string, Bitmap>();
-            bool bFormatKnown = false;
 
             using (BinaryReader BR = new BinaryReader(File.OpenRead(ArtworkFolder + "\\ArtworkDB")))
             {
@@ -70,60 +72,64 @@ namespace dorvetra
                     BR.BaseStream.Seek(nPos + 4, SeekOrigin.Begin);
                     uint nHeaderLength = BR.ReadUInt32();
                     uint nTotalLength = BR.ReadUInt32();
-                    if (BR.ReadUInt16() == 1) // Image list
+                    if (BR.ReadUInt16() == 1) // Image list (mhli: header length, count)
                     {
                         BR.BaseStream.Seek(nPos + nHeaderLength + 4, SeekOrigin.Begin);
                         long nItem = nPos + nHeaderLength + BR.ReadUInt32();
                         uint nItems = BR.ReadUInt32();
                         for (uint j = 0; j < nItems; j++)
                         {
-                            // mhii: header length, total length, children, image id, song id
-                            BR.BaseStream.Seek(nItem + 4, SeekOrigin.Begin);
-                            uint nItemHeader = BR.ReadUInt32();
-                            uint nItemLength = BR.ReadUInt32();
-                            uint nChildren = BR.ReadUInt32();
-                            BR.ReadUInt32();
-                            ulong nSongID = BR.ReadUInt64();
-
-                            long nChild = nItem + nItemHeader;
-                            for (uint k = 0; k < nChildren; k++)
-                            {
-                                BR.BaseStream.Seek(nChild + 4, SeekOrigin.Begin);
-                                uint nChildHeader = BR.ReadUInt32();
-                                uint nChildLength = BR.ReadUInt32();
-                                if (BR.ReadUInt16() == 2) // Holds an mhni.
-                                {
-                                    long nMHNI = nChild + nChildHeader;
-                                    BR.BaseStream.Seek(nMHNI + 16, SeekOrigin.Begin);
-                                    uint nFormat = BR.ReadUInt32();
-                                    if (!bFormatKnown)
-                                    {
-                                        nFormatID = nFormat;
-                                        BR.BaseStream.Seek(nMHNI + 34, SeekOrigin.Begin);
-                                        RootDB.ArtDimension = BR.ReadUInt16();
-                                        bFormatKnown = true;
-                                    }
-                                    if (nFormat == nFormatID)
-                                    {
-                                        Bitmap Art = ReadImage(BR, nMHNI, Images);
-                                        foreach (iPodTrackItem Track in RootDB.Tracks)
-                                        {
-                                            if (Track.TrackDBID == nSongID)
-                                            {
-                                                Track.AlbumArt = Art;
-                                            }
-                                        }
-                                    }
-                                }
-                                nChild += nChildLength;
-                            }
-                            nItem += nItemLength;
+                            nItem += LoadImageItem(BR, nItem, Images);
                         }
                     }
                     nPos += nTotalLength;
                 }
             }
             RootDB.AlbumArt.AddRange(Images.Values);
+        }
+
+        /// <summary>
+        /// Parses one mhii: the track whose TrackDBID it names as song id gets the image of its
+        /// first mhni. The first mhni read sets the format; mhnis of other formats are passed
+        /// over.
+        /// </summary>
+        /// <returns>The mhii's total length.</returns>
+        private uint LoadImageItem(BinaryReader BR, long nItem, Dictionary<string, Bitmap> Images)
+        {
+            // mhii: header length, total length, children, image id, song id
+            BR.BaseStream.Seek(nItem + 4, SeekOrigin.Begin);
+            uint nHeaderLength = BR.ReadUInt32();
+            uint nTotalLength = BR.ReadUInt32();
+            uint nChildren = BR.ReadUInt32();
+            BR.ReadUInt32();
+            ulong nSongID = BR.ReadUInt64();
+
+            long nChild = nItem + nHeaderLength;
+            for (uint i = 0; i < nChildren; i++)
+            {
+                BR.BaseStream.Seek(nChild + 4, SeekOrigin.Begin);
+                long nMHNI = nChild + BR.ReadUInt32(); // A type-2 mhod holds an mhni.
+                uint nChildLength = BR.ReadUInt32();
+                if (BR.ReadUInt16() == 2)
+                {
+                    BR.BaseStream.Seek(nMHNI + 16, SeekOrigin.Begin);
+                    uint nFormat = BR.ReadUInt32();
+                    if (nFormatID == 0)
+                    {
+                        nFormatID = nFormat;
+                        BR.BaseStream.Seek(nMHNI + 34, SeekOrigin.Begin);
+                        RootDB.ArtDimension = BR.ReadUInt16();
+                    }
+                    if (nFormat == nFormatID)
+                    {
+                        Bitmap Art = ReadImage(BR, nMHNI, Images);
+                        RootDB.Tracks.FindAll(Track => Track.TrackDBID == nSongID).ForEach(Track => Track.AlbumArt = Art);
+                        break;
+                    }
+                }
+                nChild += nChildLength;
+            }
+            return nTotalLength;
         }
 
         /// <summary>

@@ -141,7 +141,7 @@ namespace dorvetra
         /// </summary>
         public ulong GetNewTrackDBID()
         {
-            return GetNewID(delegate(ulong nID) { return Tracks.Exists(Track => Track.TrackDBID == nID); });
+            return GetNewID(nID => Tracks.Exists(Track => Track.TrackDBID == nID));
         }
 
         /// <summary>
@@ -149,7 +149,7 @@ namespace dorvetra
         /// </summary>
         public ulong GetNewPlaylistID()
         {
-            return GetNewID(delegate(ulong nID) { return Playlists.Exists(Playlist => Playlist.PlaylistID == nID); });
+            return GetNewID(nID => Playlists.Exists(Playlist => Playlist.PlaylistID == nID));
         }
 
         /// <summary>
