@@ -87,7 +87,7 @@ namespace dorvetra
             BW.Write(0x616C686D);
             BW.Write(nHeaderLength);
             BW.Write(Albums.Count);
-            BW.Write(new byte[80]);
+            BW.Write(new byte[nHeaderLength - 12]);
             // Hashtable order is unspecified, so the album order can vary between writes.
             foreach (DictionaryEntry Pair in Albums)
             {

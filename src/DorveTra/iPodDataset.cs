@@ -12,10 +12,11 @@ namespace dorvetra
     {
         #region Variables
         /// <summary>
-        /// 1 tracks, 2 playlists, 4 albums, 6 a second track list; any other type is skipped.
+        /// 1 tracks, 2 playlists, 4 albums, 6 a second track list; any other type is kept as read.
         /// </summary>
         private uint nType; // nType of dataset
         internal iPodBase List; // Track list
+        private byte[] byBody = new byte[0]; // Body of a dataset of any other type, as read
         #endregion
         #region Basic methods
 
@@ -44,13 +45,11 @@ namespace dorvetra
         get {
                 if (List != null)
                 {
-                    // Assumes a 96-byte mhsd header; BinaryDump writes 96 bytes only when
-                    // nHeaderLength is 16.
-                    return 96 + List.Length;
+                    return nHeaderLength + List.Length;
                 }
                 else
                 {
-                    return 96;
+                    return nHeaderLength + (uint)byBody.Length;
                 }
             }
         }
@@ -77,10 +76,14 @@ namespace dorvetra
             BW.Write(nHeaderLength);
             BW.Write(Length);
             BW.Write(nType); // nType (1 for track, 2 for playlist)
-            BW.Write(new byte[80]);
+            BW.Write(new byte[nHeaderLength - 16]);
             if (List != null)
             {
                 List.BinaryDump(BW);
+            }
+            else
+            {
+                BW.Write(byBody);
             }
         }
 
@@ -119,9 +122,8 @@ namespace dorvetra
                     List = new iPodTracklist(BR, RootDB);
                     break;
                 default:
-                    // Unknown datasets are skipped by their total length. With no List, only the
-                    // 96-byte header is written back, so the body is dropped.
-                    BR.BaseStream.Seek(nOrigLength - nHeaderLength, SeekOrigin.Current);
+                    // Other datasets are kept whole, to be written back as they were read.
+                    byBody = BR.ReadBytes((int)(nOrigLength - nHeaderLength));
                     break;
             }
         }

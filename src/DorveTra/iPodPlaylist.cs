@@ -14,8 +14,8 @@ namespace dorvetra
     {
         #region Variables
         /// <summary>
-        /// Three header bytes kept from the loaded file and written back unchanged; the
-        /// string-title constructor sets them all to zero.
+        /// Three header bytes kept from the loaded file and written back unchanged; a new
+        /// playlist's are all zero.
         /// </summary>
         private byte[] byFlags;
         private uint nTimestamp; // Timestamp
@@ -49,6 +49,9 @@ namespace dorvetra
         /// <param name="DB">Reference to the owner <see cref="iPodDatabase">database</see>.</param>
         public iPodPlaylist(iPodDatabase DB)
         {
+            // A new playlist's header, as the titled constructor below makes it.
+            nHeaderLength = (DB.iTunesDBVersion < 0x2B) ? 108u : 140u;
+            byFlags = new byte[3];
             Items = new List<iPodTrackItem>();
             RootDB = DB;
         }
@@ -556,7 +559,7 @@ namespace dorvetra
                 return;
             }
 
-            Items.Remove(Track);
+            Items.RemoveAll(Item => Item == Track);
             return;
         }
 

@@ -58,8 +58,7 @@ namespace dorvetra
             BW.Write(0x706C686D); //mhlp
             BW.Write(nHeaderLength);
             BW.Write(Items.Count);
-            // Like the track list, this writes 92 bytes whatever nHeaderLength holds.
-            BW.Write(new byte[80]);
+            BW.Write(new byte[nHeaderLength - 12]);
             foreach (iPodPlaylist Item in Items)
             {
                 Item.BinaryDump(BW);

@@ -592,7 +592,8 @@ namespace dorvetra
                 }
                 if (RootDB.iTunesDBVersion >= 0x14)
                 {
-                    BR.BaseStream.Seek(64, SeekOrigin.Current);
+                    BR.BaseStream.Seek(60, SeekOrigin.Current);
+                    nArtworkItemID = BR.ReadInt32(); // 352
                 }
 
                 if (RootDB.iTunesDBVersion >= 0x20)
@@ -619,9 +620,9 @@ namespace dorvetra
                         throw new InvalidDataException("Invalid mhod length " + nChunkLength + " at nOffset = " + (BR.BaseStream.Position - 40));
                     }
                     byte[] pby = BR.ReadBytes((int)(nChunkLength - 40));
-                    // Text is treated as UTF-16 LE with no terminator. An empty payload gives "",
-                    // not null, and Length and the child count still include it.
-                    string psz = Encoding.Unicode.GetString(pby);
+                    // Text is treated as UTF-16 LE with no terminator. An empty payload gives null,
+                    // as the setters make of an empty string, so the sort keys fall back.
+                    string psz = pby.Length > 0 ? Encoding.Unicode.GetString(pby) : null;
                     // Podcast and other unlisted types are read past and dropped, so they are not
                     // written back by BinaryDump.
                     switch (nChunkType)

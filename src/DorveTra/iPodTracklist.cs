@@ -39,7 +39,8 @@ namespace dorvetra
                 uint nLength = nHeaderLength; // Header length
                 foreach (iPodTrackItem item in Items)
                 {
-                    nLength += item.Length;
+                    // Tracks with no Location are not written; see BinaryDump.
+                    nLength += String.IsNullOrEmpty(item.Location) ? 0 : item.Length;
                 }
                 return nLength;
             } 
@@ -53,20 +54,18 @@ namespace dorvetra
         public override void BinaryDump(BinaryWriter BW)
         {
             List<iPodTrackItem> IDSortedTracks;
-            // The total length is written as the track count, then 80 zero bytes. This makes 92
-            // bytes, which matches nHeaderLength only when that is 92.
+            // The header is the track count, then zero bytes up to nHeaderLength.
             BW.Write((uint)0x746C686D); // mhlt
             BW.Write(nHeaderLength);
-            BW.Write(Items.Count); // Number of tracks
-            BW.Write(new byte[80]);
+            BW.Write(Items.FindAll(Track => !String.IsNullOrEmpty(Track.Location)).Count); // Number of tracks
+            BW.Write(new byte[nHeaderLength - 12]);
             IDSortedTracks =
                 new List<iPodTrackItem>(Items);
             // Tracks are written in ID order, the same order the master playlist indexes.
             IDSortedTracks.Sort(new Utilities.IDSortCompare());
             foreach (iPodTrackItem Track in IDSortedTracks)
             {
-                // Tracks with no Location are skipped here. Length and the count above still
-                // include them.
+                // Tracks with no Location are skipped here, as in Length and the count above.
                 if (!String.IsNullOrEmpty(Track.Location))
                 {
                     Track.BinaryDump(BW);

@@ -54,5 +54,7 @@ public class ArtworkTests
 		}
 		Assert.NotEqual(0, First.ArtworkItemID);
 		Assert.NotEqual(First.ArtworkItemID, Second.ArtworkItemID);
+		// The track's record holds the image's ID as well.
+		Assert.Equal(First.ArtworkItemID, Reopened.Tracks.Find(T => T.Title == "First").ArtworkItemID);
 	}
 }

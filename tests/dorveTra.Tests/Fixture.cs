@@ -141,6 +141,21 @@ static class Fixture
 		Assert.Equal(by.Length, nPos);
 	}
 
+	/// <summary>
+	/// Replaces nRemove bytes at nAt with byInsert, and adds the change in size to each 32-bit
+	/// length at the places given, which lie before nAt.
+	/// </summary>
+	public static byte[] Splice(byte[] by, int nAt, int nRemove, byte[] byInsert, params int[] nLengths)
+	{
+		byte[] byNew = new byte[by.Length - nRemove + byInsert.Length];
+		Array.Copy(by, byNew, nAt);
+		byInsert.CopyTo(byNew, nAt);
+		Array.Copy(by, nAt + nRemove, byNew, nAt + byInsert.Length, by.Length - nAt - nRemove);
+		foreach (int nPos in nLengths)
+			BitConverter.GetBytes(U32(byNew, nPos) + (uint)(byInsert.Length - nRemove)).CopyTo(byNew, nPos);
+		return byNew;
+	}
+
 	public static string Tag(byte[] by, int nPos)
 	{
 		return Encoding.ASCII.GetString(by, nPos, 4);

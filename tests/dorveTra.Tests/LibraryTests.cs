@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Text;
 using System.Windows.Forms;
 using dorvetra;
 using Xunit;
@@ -114,14 +116,17 @@ public class LibraryTests
 		Named.Items.AddRange(new iPodTrackItem[] { Two, One });
 		iPodPlaylist Untitled = new iPodPlaylist(DB, "");
 		Untitled.Items.Add(One);
+		iPodPlaylist Bare = new iPodPlaylist(DB);
+		Bare.Items.Add(Two);
 		DB.Playlists.Add(Named);
 		DB.Playlists.Add(Untitled);
+		DB.Playlists.Add(Bare);
 
 		DB.Save();
 
 		Fixture.CheckLengths(sDrive);
 		List<iPodPlaylist> Playlists = new iPodDatabase(sDrive).Playlists;
-		Assert.Equal(3, Playlists.Count);
+		Assert.Equal(4, Playlists.Count);
 		Assert.Equal(new string[] { "Two", "One" },
 			Playlists[1].Items.ConvertAll(T => T.Title).ToArray());
 		Assert.Equal("Road Trip", Playlists[1].Title);
@@ -129,6 +134,7 @@ public class LibraryTests
 		Assert.Equal("Untitled playlist", Playlists[2].Title);
 		Assert.Equal("One", Assert.Single(Playlists[2].Items).Title);
 		Assert.NotEqual(Playlists[1].PlaylistID, Playlists[2].PlaylistID);
+		Assert.Equal("Two", Assert.Single(Playlists[3].Items).Title);
 	}
 
 	[Fact]
@@ -169,6 +175,72 @@ public class LibraryTests
 		int nAlbums = Array.FindIndex(by, 104, b => b == (byte)'m') + 96;
 		Assert.Equal("mhla", Fixture.Tag(by, nAlbums));
 		Assert.Equal(2u, Fixture.U32(by, nAlbums + 8));
+	}
+
+	[Fact]
+	public void SavesLongerHeadersAndOtherDatasetsAsRead()
+	{
+		string sDrive = Fixture.MakeIPod();
+		string sFile = sDrive + "/iPod_Control/iTunes/iTunesDB";
+		byte[] by = File.ReadAllBytes(sFile);
+		// The headers of the playlist, track and album lists (mhlp, mhlt, mhla) and of the first
+		// mhsd grow by four bytes, the last first.
+		foreach (int nList in new int[] { 576, 388, 200 })
+			by = Fixture.Splice(by, nList + 92, 0, new byte[4], nList + 4, nList - 88, 8);
+		by = Fixture.Splice(by, 200, 0, new byte[4], 108, 112, 8);
+		// A dataset of type 5 follows, an empty list with bytes of its own in its header.
+		MemoryStream MS = new MemoryStream();
+		BinaryWriter BW = new BinaryWriter(MS);
+		BW.Write(Encoding.ASCII.GetBytes("mhsd"));
+		BW.Write(96);
+		BW.Write(96 + 92);
+		BW.Write(5);
+		BW.Write(new byte[80]);
+		BW.Write(Encoding.ASCII.GetBytes("mhlp"));
+		BW.Write(92);
+		BW.Write(0);
+		for (int i = 1; i <= 80; i++)
+			BW.Write((byte)i);
+		byte[] byDataset = MS.ToArray();
+		by = Fixture.Splice(by, by.Length, 0, byDataset, 8);
+		by[20]++;
+		File.WriteAllBytes(sFile, by);
+
+		iPodDatabase DB = new iPodDatabase(sDrive);
+		Fixture.AddFile(DB, "song.mp3", "One");
+		DB.Save();
+
+		Fixture.CheckLengths(sDrive);
+		iPodDatabase Reopened = new iPodDatabase(sDrive);
+		Assert.Equal("One", Assert.Single(Reopened.Tracks).Title);
+		Assert.Equal("iPod", Assert.Single(Reopened.Playlists).Title);
+		byte[] bySaved = File.ReadAllBytes(sFile);
+		Assert.Equal(byDataset, bySaved.Skip(bySaved.Length - byDataset.Length).ToArray());
+	}
+
+	[Fact]
+	public void ReadsAnEmptyTitleAsNoneAndLeavesOutTracksWithNoLocation()
+	{
+		string sDrive = Fixture.MakeIPod();
+		iPodDatabase DB = new iPodDatabase(sDrive);
+		Fixture.AddFile(DB, "song.mp3", "X");
+		Fixture.AddFile(DB, "song.m4a", "Lost").Location = null;
+		DB.Save();
+		Fixture.CheckLengths(sDrive);
+
+		// The one track written gets an empty title child.
+		string sFile = sDrive + "/iPod_Control/iTunes/iTunesDB";
+		byte[] by = File.ReadAllBytes(sFile);
+		int nList = FindTag(by, "mhlt"), nTrack = nList + 92;
+		int nTitle = nTrack + (int)Fixture.U32(by, nTrack + 4);
+		by = Fixture.Splice(by, nTitle + 40, 2, new byte[0], nTitle + 8, nTitle + 28, nTrack + 8, nList - 88, 8);
+		File.WriteAllBytes(sFile, by);
+
+		DB = new iPodDatabase(sDrive);
+		Assert.Null(Assert.Single(DB.Tracks).Title);
+		// The master playlist sorts the track by title.
+		DB.Save();
+		Fixture.CheckLengths(sDrive);
 	}
 
 	[Fact]
