@@ -968,9 +968,9 @@ class TrackEditorForm : Form
 	private void SaveClickHandler(object sender, EventArgs e)
 	{
 		// An empty year is allowed and stored as DateTime.MinValue, which means "no date". Any
-		// non-empty text must parse to a positive integer, or the save is refused and the dialog
-		// stays open. For example, "1999" becomes 1 Jan 1999, while "0", "-5" and "abc" are
-		// rejected.
+		// non-empty text must parse to a year from 1 to 9999, or the save is refused and the
+		// dialog stays open. For example, "1999" becomes 1 Jan 1999, while "0", "-5", "10000" and
+		// "abc" are rejected.
 		if (tbDate.Text.Length > 0 && StringToDateTime(tbDate.Text) == DateTime.MinValue)
 		{
 			MessageBox.Show("Release year isn't valid.", "dorveTra",
@@ -1039,7 +1039,8 @@ class TrackEditorForm : Form
 				if (chTrackNum.Checked) trk.TrackNum = tbTrackNum.Value;
 				if (chDiscNum.Checked) trk.DiscNum = tbDiscNum.Value;
 				if (chDate.Checked) trk.ReleaseDate = StringToDateTime(tbDate.Text);
-				if (chMediaType.Checked) trk.MediaType = (uint)(((object[])(MediaTypes[cbMediaType.SelectedIndex]))[0]);
+				// A ticked media type with no type chosen keeps each track's own.
+				if (chMediaType.Checked && cbMediaType.SelectedIndex >= 0) trk.MediaType = (uint)(((object[])(MediaTypes[cbMediaType.SelectedIndex]))[0]);
 
 				if (chSortingTitle.Checked) trk.SortingTitle = tbSortingTitle.Text;
 				if (chSortingArtist.Checked) trk.SortingArtist = tbSortingArtist.Text;
@@ -1098,11 +1099,11 @@ class TrackEditorForm : Form
 				// Any failure to open or decode the chosen file lands in the catch below. The
 				// blank target bitmap is disposed there, so nothing half-built reaches the picture
 				// box.
-				Bitmap b1 = new Bitmap(ofd.FileName);
-				Graphics.FromImage(b).DrawImage(b1, 0, 0, iPodDB.ArtDimension, iPodDB.ArtDimension); // scale the image if req.
 				// The source bitmap is only needed while drawing. It is released at once so the
 				// file on disk is not held open for the dialog's lifetime.
-				b1.Dispose();
+				using (Bitmap b1 = new Bitmap(ofd.FileName))
+				using (Graphics g = Graphics.FromImage(b))
+					g.DrawImage(b1, 0, 0, iPodDB.ArtDimension, iPodDB.ArtDimension); // scale the image if req.
 			}
 			catch (Exception x)
 			{
@@ -1127,6 +1128,9 @@ class TrackEditorForm : Form
 		buSave.Enabled = false;
 		chAlbumArt.Enabled = false;
 
+		// The list of the last browse holds copies of the art; they go with it.
+		if (lvArtBrowser.LargeImageList != null)
+			lvArtBrowser.LargeImageList.Dispose();
 		ImageList ilLarger = new ImageList();
 		ilLarger.ColorDepth = ColorDepth.Depth16Bit;
 		ilLarger.ImageSize = new Size(100, 100);
@@ -1152,6 +1156,10 @@ class TrackEditorForm : Form
 		if (lvArtBrowser.SelectedItems.Count == 0)
 			return;
 
+		// The same ownership rule as in Remove: art loaded from a file is disposed as it is
+		// replaced, but a shared database bitmap is left alone.
+		if (pbAlbumArt.Image != null && !iPodDB.AlbumArt.Contains((Bitmap)pbAlbumArt.Image))
+			pbAlbumArt.Image.Dispose();
 		pbAlbumArt.Image = lvArtBrowser.SelectedItems[0].Tag as Bitmap;
 
 		// Clear drops the items but not the bitmaps, which still belong to the database list.
@@ -1243,14 +1251,14 @@ class TrackEditorForm : Form
 	}
 
 	/// <summary>
-	/// Text that is not a positive whole number yields DateTime.MinValue, the same marker
+	/// Text that is not a whole number from 1 to 9999 yields DateTime.MinValue, the same marker
 	/// DateTimeToString turns back into empty text.
 	/// </summary>
 	private static DateTime StringToDateTime(string sDate)
 	{
 		int s;
 		if (Int32.TryParse(sDate, out s))
-			if (s > 0)
+			if (s > 0 && s <= DateTime.MaxValue.Year)
 				return new DateTime(s, 1, 1);
 		return DateTime.MinValue;
 	}

@@ -36,20 +36,23 @@ public class EditorTests
 		iPodDatabase DB = new iPodDatabase(Fixture.MakeIPod());
 		iPodTrackItem Track = Fixture.AddFile(DB, "song.mp3", "Old Title");
 		TrackEditorForm Editor = new TrackEditorForm();
-		bool bRefused = false;
+		int nRefused = 0;
 		Editor.Shown += delegate
 		{
 			Fixture.Field<TextBox>(Editor, "tbTitle").Text = "New Title";
-			Fixture.Field<TextBox>(Editor, "tbDate").Text = "0";
-			// The refusal's message box is closed; the editor stays open, then is cancelled.
-			using (Fixture.AnswerDialogs(F => { bRefused = true; F.Close(); }))
-				Fixture.Field<Button>(Editor, "buSave").PerformClick();
+			// Each refusal's message box is closed; the editor stays open, then is cancelled.
+			foreach (string sYear in new string[] { "0", "10000" })
+			{
+				Fixture.Field<TextBox>(Editor, "tbDate").Text = sYear;
+				using (Fixture.AnswerDialogs(F => { nRefused++; F.Close(); }))
+					Fixture.Field<Button>(Editor, "buSave").PerformClick();
+			}
 			Assert.True(Editor.Visible);
 			Fixture.Field<Button>(Editor, "buCancel").PerformClick();
 		};
 
 		Assert.Equal(DialogResult.No, Editor.ShowEditDialog(Track));
-		Assert.True(bRefused);
+		Assert.Equal(2, nRefused);
 		Assert.Equal("Old Title", Track.Title);
 		Assert.Equal(2001, Track.ReleaseDate.Year);
 	}
@@ -61,6 +64,7 @@ public class EditorTests
 		iPodTrackItem[] Tracks = new iPodTrackItem[] {
 			Fixture.AddFile(DB, "song.mp3", "One"), Fixture.AddFile(DB, "song.m4a", "Two"),
 			Fixture.AddFile(DB, "song.mp3", "Three") };
+		Tracks[1].MediaType = 2;
 		TrackEditorForm Editor = new TrackEditorForm();
 		Editor.Shown += delegate
 		{
@@ -69,6 +73,8 @@ public class EditorTests
 			Fixture.Field<CheckBox>(Editor, "chArtist").Checked = true;
 			Fixture.Field<TextBox>(Editor, "tbArtist").Text = "The Band";
 			Fixture.Field<TextBox>(Editor, "tbTitle").Text = "Same";
+			// The media types differ too: ticked with none chosen, each track keeps its own.
+			Fixture.Field<CheckBox>(Editor, "chMediaType").Checked = true;
 			Fixture.Field<Button>(Editor, "buSave").PerformClick();
 		};
 
@@ -78,6 +84,7 @@ public class EditorTests
 			Array.ConvertAll(Tracks, T => T.Artist));
 		Assert.Equal(new string[] { "One", "Two", "Three" }, Array.ConvertAll(Tracks, T => T.Title));
 		Assert.Equal("Other Album", Tracks[1].Album);
+		Assert.Equal(new uint[] { 1, 2, 1 }, Array.ConvertAll(Tracks, T => T.MediaType));
 		// One track is no batch: nothing is shown.
 		Assert.Equal(DialogResult.No, new TrackEditorForm().ShowBatchEditDialog(new iPodTrackItem[] { Tracks[0] }));
 	}
