@@ -45,7 +45,7 @@ namespace dorvetra
             // The header is zero-filled first, so the skipped bytes stay zero.
             BW.Write(new byte[nHeaderLength]);
             BW.Seek(-((Int32)nHeaderLength), SeekOrigin.Current);
-            BW.Write((UInt32)0x6169686D);
+            BW.Write(Constants.MHIA);
             BW.Write((UInt32)nHeaderLength);       
             BW.Write((UInt32)Length);         
             BW.Write(((sAlbumTitle == null) ? (Int32)0 : (Int32)1) +
@@ -66,7 +66,7 @@ namespace dorvetra
 
         protected override void LoadFromBuffer(BinaryReader BR)
         {
-            if (BR.ReadUInt32() == 0x6169686D)
+            if (BR.ReadUInt32() == Constants.MHIA)
             {
                 nHeaderLength = BR.ReadUInt32();
                 nOrigLength = BR.ReadUInt32();

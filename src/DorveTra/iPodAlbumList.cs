@@ -84,7 +84,7 @@ namespace dorvetra
                 }
             }
 
-            BW.Write(0x616C686D);
+            BW.Write(Constants.MHLA);
             BW.Write(nHeaderLength);
             BW.Write(Albums.Count);
             BW.Write(new byte[nHeaderLength - 12]);
@@ -107,7 +107,7 @@ namespace dorvetra
 
             nTotalLen = BR.BaseStream.Position; // Store total length
 
-            if (BR.ReadUInt32() != 0x616C686D) //mhla
+            if (BR.ReadUInt32() != Constants.MHLA) //mhla
             {
                 Console.WriteLine("Found something other than an mhla at nOffset = " +
                     (BR.BaseStream.Position - 4));

@@ -22,7 +22,7 @@ namespace dorvetra
         public static void DumpStringMHOD(BinaryWriter BW, uint nType, string sValue)
         {
             byte[] byString = Encoding.Unicode.GetBytes(sValue);
-            BW.Write((uint)0x646F686D); // mhod
+            BW.Write(Constants.MHOD); // mhod
             BW.Write((uint)24); // Header length
             BW.Write((uint)(40 + byString.Length)); // Total length
             BW.Write(nType);

@@ -72,7 +72,7 @@ namespace dorvetra
         /// <param name="BW">The target stream to dump chunk data to.</param>
         public override void BinaryDump(BinaryWriter BW)
         {
-            BW.Write(0x6473686D); // mhsd
+            BW.Write(Constants.MHSD); // mhsd
             BW.Write(nHeaderLength);
             BW.Write(Length);
             BW.Write(nType); // nType (1 for track, 2 for playlist)
@@ -94,7 +94,7 @@ namespace dorvetra
         /// <param name="BR">The source stream</param>
         protected override void LoadFromBuffer(BinaryReader BR)
         {
-            if (BR.ReadUInt32() != 0x6473686D) // mhsd
+            if (BR.ReadUInt32() != Constants.MHSD) // mhsd
             {
                 Console.WriteLine("Found something other than an mhsd at nOffset = " +
                     (BR.BaseStream.Position - 4));

@@ -160,7 +160,7 @@ namespace dorvetra
             // padding are written as zeros.
             BW.Write(new byte[nHeaderLength]);
             BW.Seek((int)(0 - nHeaderLength), SeekOrigin.Current);
-            BW.Write(0x7079686D); //mhyp
+            BW.Write(Constants.MHYP); //mhyp
             BW.Write(nHeaderLength); //headerLen
             BW.Write(Length); // Total length
             // One title mhod, plus the column and jump-table mhods for the master.
@@ -210,7 +210,7 @@ namespace dorvetra
                     // zero.
                     BW.Write(new byte[76]);
                     BW.Seek(-76, SeekOrigin.Current);
-                    BW.Write((uint)0x7069686D);
+                    BW.Write(Constants.MHIP);
                     BW.Write((uint)76);
                     BW.Write((uint)120);
                     BW.Write((byte)1);
@@ -221,7 +221,7 @@ namespace dorvetra
                     // from 1.
                     BW.Write(new byte[44]);
                     BW.Seek(-44, SeekOrigin.Current);
-                    BW.Write((uint)0x646F686D);
+                    BW.Write(Constants.MHOD);
                     BW.Write((uint)24);
                     BW.Write((uint)44);
                     BW.Write((uint)100);
@@ -253,7 +253,7 @@ namespace dorvetra
                     // Same 120-byte item layout as the non-master loop above.
                     BW.Write(new byte[76]);
                     BW.Seek(-76, SeekOrigin.Current);
-                    BW.Write((uint)0x7069686D);
+                    BW.Write(Constants.MHIP);
                     BW.Write((uint)76);
                     BW.Write((uint)120);
                     BW.Write((byte)1);
@@ -262,7 +262,7 @@ namespace dorvetra
                     BW.Seek(48, SeekOrigin.Current);
                     BW.Write(new byte[44]);
                     BW.Seek(-44, SeekOrigin.Current);
-                    BW.Write((uint)0x646F686D);
+                    BW.Write(Constants.MHOD);
                     BW.Write((uint)24);
                     BW.Write((uint)44);
                     BW.Write((uint)100);
@@ -287,7 +287,7 @@ namespace dorvetra
 
             // On a bad magic the parser returns with nOrigLength still unset, which the playlist
             // list loader treats as a failed playlist.
-            if (BR.ReadUInt32() != 0x7079686D)
+            if (BR.ReadUInt32() != Constants.MHYP)
             {
                 Console.WriteLine("Found something other than an mhyp at nOffset = " +
                     (BR.BaseStream.Position - 4));
@@ -346,7 +346,7 @@ namespace dorvetra
             CurrTrack = null;
             for (i = 0; i < nCounter2; i++) //nCounter2 tells us the # of mhips to read
             {
-                if (BR.ReadUInt32() != 0x7069686D)
+                if (BR.ReadUInt32() != Constants.MHIP)
                 {
                     Console.WriteLine("Found something other than an mhip at nOffset = " +
                         (BR.BaseStream.Position - 4));
@@ -454,7 +454,7 @@ namespace dorvetra
             // Dump column header MHOD
             BW.Write(new byte[24]);
             BW.Seek(-24, SeekOrigin.Current);
-            BW.Write((uint)0x646F686D);
+            BW.Write(Constants.MHOD);
             BW.Write((uint)24);
             // 72 bytes of header and padding plus one 4-byte index per track, matching the Length
             // estimate.
@@ -475,7 +475,7 @@ namespace dorvetra
             if (nSortBy <= 29)
             {
                 Hashtable JumpTable = JumpTableEntries(nSortBy);
-                BW.Write((uint)0x646F686D);
+                BW.Write(Constants.MHOD);
                 BW.Write((uint)24);
                 BW.Write((uint)(40 + 12 * JumpTable.Count));
                 BW.Write((uint)53);

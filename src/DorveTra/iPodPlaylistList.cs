@@ -55,7 +55,7 @@ namespace dorvetra
         /// <param name="BW">The target stream to dump chunk data to.</param>
         public override void BinaryDump(BinaryWriter BW)
         {
-            BW.Write(0x706C686D); //mhlp
+            BW.Write(Constants.MHLP); //mhlp
             BW.Write(nHeaderLength);
             BW.Write(Items.Count);
             BW.Write(new byte[nHeaderLength - 12]);
@@ -78,7 +78,7 @@ namespace dorvetra
             // Start offset, kept so the byte count can be computed.
             nTotalLen = BR.BaseStream.Position; // Store total length
 
-            if (BR.ReadUInt32() != 0x706C686D) //mhlp
+            if (BR.ReadUInt32() != Constants.MHLP) //mhlp
             {
                 Console.WriteLine("Found something other than an mhlp at nOffset = " +
                     (BR.BaseStream.Position - 4));

@@ -398,7 +398,7 @@ namespace dorvetra
             // The header is zero-filled first, so every byte skipped by Seek below stays zero.
             BW.Seek(-((Int32)nHeaderLength), SeekOrigin.Current);
 
-            BW.Write((UInt32)0x7469686D);            // 0
+            BW.Write(Constants.MHIT);                // 0
             BW.Write((UInt32)nHeaderLength);         // 4
             BW.Write((UInt32)Length);                // 8
 
@@ -524,7 +524,7 @@ namespace dorvetra
         protected override void LoadFromBuffer(BinaryReader BR)
         {
             Int64 nStartPos = BR.BaseStream.Position;
-            if (BR.ReadUInt32() == 0x7469686D)
+            if (BR.ReadUInt32() == Constants.MHIT)
             {
                 // ----------------------------------------------------------------
                 // 0 to 3  (char[4]) : mhit signature

@@ -55,7 +55,7 @@ namespace dorvetra
         {
             List<iPodTrackItem> IDSortedTracks;
             // The header is the track count, then zero bytes up to nHeaderLength.
-            BW.Write((uint)0x746C686D); // mhlt
+            BW.Write(Constants.MHLT); // mhlt
             BW.Write(nHeaderLength);
             BW.Write(Items.FindAll(Track => !String.IsNullOrEmpty(Track.Location)).Count); // Number of tracks
             BW.Write(new byte[nHeaderLength - 12]);
@@ -86,7 +86,7 @@ namespace dorvetra
             // Keeps the start position, so that nOrigLength is the number of bytes consumed.
             nTotalLen = BR.BaseStream.Position; // Store total length
 
-            if (BR.ReadUInt32() != 0x746C686D) // mhlt
+            if (BR.ReadUInt32() != Constants.MHLT) // mhlt
             {
                 Console.WriteLine("Found something other than an mhlt at nOffset = " +
                     (BR.BaseStream.Position - 4));
