@@ -172,7 +172,7 @@ using System.Windows.Forms;
                 this.FormClosing += new FormClosingEventHandler(iPodFindDevice_FormClosing);
                 this.Width = 250;
                 this.Height = 130;
-                this.Text = "dorveTra";
+                this.Text = Constants.ApplicationName;
 
                 // Explain.
                 Label lLabel = new Label

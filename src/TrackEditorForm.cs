@@ -973,7 +973,7 @@ class TrackEditorForm : Form
 		// "abc" are rejected.
 		if (tbDate.Text.Length > 0 && StringToDateTime(tbDate.Text) == DateTime.MinValue)
 		{
-			MessageBox.Show("Release year isn't valid.", "dorveTra",
+			MessageBox.Show("Release year isn't valid.", Constants.ApplicationName,
 				MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 			return;
 		}
@@ -1191,13 +1191,13 @@ class TrackEditorForm : Form
 		if (trk == null)
 		{
 			MessageBox.Show("No track with ID " + tbAlbumArtFromID.Value + " found.", 
-				"dorveTra", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+				Constants.ApplicationName, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 			return;
 		}
 		if (!trk.HasArt)
 		{
 			MessageBox.Show("Specified track has no artwork.",
-				"dorveTra", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+				Constants.ApplicationName, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 			return;
 		}
 

@@ -144,7 +144,7 @@ namespace dorvetra
                 }
                 else
                 {
-                    return "[UNKNOWN]";
+                    return Constants.UNKNOWN_SORT_STRING;
                 }
             }
         }

@@ -55,11 +55,11 @@ namespace dorvetra
                 byBitrateType[1] = 0x01; // Known value based on various iPod Dumps
                 if (value == (uint)TagLib.AudioHeader.BitrateType.Constant)
                 {
-                    byBitrateType[0] = 0x00;
+                    byBitrateType[0] = Constants.CBR;
                 }
                 else if (value == (uint)TagLib.AudioHeader.BitrateType.Variable)
                 {
-                    byBitrateType[0] = 0x01;
+                    byBitrateType[0] = Constants.VBR;
                 }
             }
         }
@@ -790,7 +790,7 @@ namespace dorvetra
                 }
                 else
                 {
-                    return "[UNKNOWN]";
+                    return Constants.UNKNOWN_SORT_STRING;
                 }
             }
         }
@@ -808,7 +808,7 @@ namespace dorvetra
                 }
                 else
                 {
-                    return "[UNKNOWN]";
+                    return Constants.UNKNOWN_SORT_STRING;
                 }
             }
         }
@@ -826,7 +826,7 @@ namespace dorvetra
                 }
                 else
                 {
-                    return "[UNKNOWN]";
+                    return Constants.UNKNOWN_SORT_STRING;
                 }
             }
         }
@@ -844,7 +844,7 @@ namespace dorvetra
                 }
                 else
                 {
-                    return "[UNKNOWN]";
+                    return Constants.UNKNOWN_SORT_STRING;
                 }
             }
         }
@@ -861,7 +861,7 @@ namespace dorvetra
                 }
                 else
                 {
-                    return "[UNKNOWN]";
+                    return Constants.UNKNOWN_SORT_STRING;
                 }
             }
         }
@@ -879,7 +879,7 @@ namespace dorvetra
                 }
                 else
                 {
-                    return "[UNKNOWN]";
+                    return Constants.UNKNOWN_SORT_STRING;
                 }
             }
         }
