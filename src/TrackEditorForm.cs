@@ -104,7 +104,7 @@ class TrackEditorForm : Form
 		// The 95 + 20 taken off the height leaves room for the 60px header band above the tabs and
 		// the Save and Cancel row below.
 		tcTabs.Size = new Size(this.ClientSize.Width - 20, this.ClientSize.Height - 95 - 20);
-		tcTabs.Anchor = (AnchorStyles)(AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right);
+		tcTabs.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
 
 		tbTitle = new STextBox();
 		tbArtist = new STextBox();
@@ -792,7 +792,7 @@ class TrackEditorForm : Form
 				tbLocation.Enabled = false;
 
 			if (Track.AlbumArt != null)
-				pbAlbumArt.Image = (Image)Track.AlbumArt;
+				pbAlbumArt.Image = Track.AlbumArt;
 			else
 				buAlbumArtRemove.Enabled = false;
 
@@ -874,7 +874,7 @@ class TrackEditorForm : Form
 				tbGenre.Text = firstitem;
 
 			allthesame = true;
-			firstitem_s = (int)Tracks[0].TrackNum;
+			firstitem_s = Tracks[0].TrackNum;
 			foreach (iPodTrackItem trk in Tracks)
 				if (trk.TrackNum < 1 || trk.TrackNum != firstitem_s) { allthesame = false; break; }
 			chTrackNum.Checked = allthesame;
@@ -882,7 +882,7 @@ class TrackEditorForm : Form
 				tbTrackNum.Text = firstitem_s.ToString();
 
 			allthesame = true;
-			firstitem_s = (int)Tracks[0].DiscNum;
+			firstitem_s = Tracks[0].DiscNum;
 			foreach (iPodTrackItem trk in Tracks)
 				if (trk.DiscNum == 0 || trk.DiscNum != firstitem_s) { allthesame = false; break; }
 			chDiscNum.Checked = allthesame;
@@ -959,7 +959,7 @@ class TrackEditorForm : Form
 			chAlbumArt.Checked = (firstitem_bmp == null) ? false : allthesame;
 			if (firstitem_bmp != null)
 				if (allthesame)
-					pbAlbumArt.Image = (Image)firstitem_bmp;
+					pbAlbumArt.Image = firstitem_bmp;
 		}
 
 		return;

@@ -46,11 +46,11 @@ namespace dorvetra
             BW.Write(new byte[nHeaderLength]);
             BW.Seek(-((Int32)nHeaderLength), SeekOrigin.Current);
             BW.Write(Constants.MHIA);
-            BW.Write((UInt32)nHeaderLength);       
-            BW.Write((UInt32)Length);         
-            BW.Write(((sAlbumTitle == null) ? (Int32)0 : (Int32)1) +
-                     ((sAlbumArtist == null) ? (Int32)0 : (Int32)1) +
-                     ((sSortingAlbumArtist == null) ? (Int32)0 : (Int32)1));
+            BW.Write(nHeaderLength);       
+            BW.Write(Length);         
+            BW.Write(((sAlbumTitle == null) ? 0 : 1) +
+                     ((sAlbumArtist == null) ? 0 : 1) +
+                     ((sSortingAlbumArtist == null) ? 0 : 1));
             BW.Write(nAlbumID);
             // nTimestamp is never set in the constructor, so new albums write 0 here.
             BW.Write(nTimestamp);

@@ -282,7 +282,6 @@ namespace dorvetra
         {
             uint i, nType, nStrLen, nCounter1, nCounter2;
             byte[] byBuffer;
-            Encoding Decoder;
             iPodTrackItem CurrTrack = null;
 
             // On a bad magic the parser returns with nOrigLength still unset, which the playlist
@@ -299,7 +298,7 @@ namespace dorvetra
             nCounter1 = BR.ReadUInt32();
             nCounter2 = BR.ReadUInt32(); // Number of tracks
             // nCounter1 counts the mhods, and nCounter2 the mhips.
-            Master = (BR.ReadByte() == 1 ? true : false);
+            Master = BR.ReadByte() == 1;
             byFlags[0] = BR.ReadByte();
             byFlags[1] = BR.ReadByte();
             byFlags[2] = BR.ReadByte();
@@ -333,8 +332,7 @@ namespace dorvetra
                         return;
                     }
                     byBuffer = BR.ReadBytes((int)(nStrLen - 40));
-                    Decoder = Encoding.Unicode;
-                    Title = Decoder.GetString(byBuffer);
+                    Title = Encoding.Unicode.GetString(byBuffer);
                 }
                 else
                 {
@@ -362,8 +360,7 @@ namespace dorvetra
                 // unknown IDs are dropped.
                 if (RootDB.Tracks != null)
                 {
-                    List<iPodTrackItem> Tracks = RootDB.Tracks;
-                    CurrTrack = Tracks.Find(
+                    CurrTrack = RootDB.Tracks.Find(
                         delegate(iPodTrackItem Item)
                         {
                             return Item.TrackID16 == nType;
@@ -510,12 +507,12 @@ namespace dorvetra
                 }
                 // The '0' bucket holds all non-letter first characters and is placed after 'Z',
                 // matching the rotation above.
-                if (JumpTable[(char)'0'] != null)
+                if (JumpTable['0'] != null)
                 {
-                    BW.Write((char)'0');
+                    BW.Write('0');
                     BW.Seek(3, SeekOrigin.Current);
                     BW.Write(nTotalCount);
-                    BW.Write((int)JumpTable[(char)'0']);
+                    BW.Write((int)JumpTable['0']);
                 }
             }
         }

@@ -399,30 +399,30 @@ namespace dorvetra
             BW.Seek(-((Int32)nHeaderLength), SeekOrigin.Current);
 
             BW.Write(Constants.MHIT);                // 0
-            BW.Write((UInt32)nHeaderLength);         // 4
-            BW.Write((UInt32)Length);                // 8
+            BW.Write(nHeaderLength);                 // 4
+            BW.Write(Length);                        // 8
 
             // Child count. It has to match the DumpStringMHOD calls at the end and the fields
             // counted in Length.
-            BW.Write(((sTitle == null) ? (Int32)0 : (Int32)1) +
-                     ((sLocation == null) ? (Int32)0 : (Int32)1) +
-                     ((sAlbum == null) ? (Int32)0 : (Int32)1) +
-                     ((sArtist == null) ? (Int32)0 : (Int32)1) +
-                     ((sGenre == null) ? (Int32)0 : (Int32)1) +
-                     ((sComposer == null) ? (Int32)0 : (Int32)1) +
-                     ((sAlbumArtist == null) ? (Int32)0 : (Int32)1) +
-                     ((sSortingArtist == null) ? (Int32)0 : (Int32)1) +
-                     ((sSortingTitle == null) ? (Int32)0 : (Int32)1) +
-                     ((sSortingAlbum == null) ? (Int32)0 : (Int32)1) +
-                     ((sSortingAlbumArtist == null) ? (Int32)0 : (Int32)1) +
-                     ((sSortingComposer == null) ? (Int32)0 : (Int32)1)); // 12
+            BW.Write(((sTitle == null) ? 0 : 1) +
+                     ((sLocation == null) ? 0 : 1) +
+                     ((sAlbum == null) ? 0 : 1) +
+                     ((sArtist == null) ? 0 : 1) +
+                     ((sGenre == null) ? 0 : 1) +
+                     ((sComposer == null) ? 0 : 1) +
+                     ((sAlbumArtist == null) ? 0 : 1) +
+                     ((sSortingArtist == null) ? 0 : 1) +
+                     ((sSortingTitle == null) ? 0 : 1) +
+                     ((sSortingAlbum == null) ? 0 : 1) +
+                     ((sSortingAlbumArtist == null) ? 0 : 1) +
+                     ((sSortingComposer == null) ? 0 : 1)); // 12
 
             BW.Write(nTrackID16);                    // 16
             BW.Write((byte)1);                       // 20 - Pretty boolean here
             BW.Seek(3, SeekOrigin.Current);          // 21
 
             // Always written as MP3, whatever the actual source format was.
-            BW.Write((Int32)0x4D503320);             // 24 - File type ("MP3 ")
+            BW.Write(0x4D503320);                    // 24 - File type ("MP3 ")
 
             BW.Write(byBitrateType[0]);              // 28 - See BitrateType
             BW.Write(byBitrateType[1]);              // 29 - See BitrateType
@@ -434,17 +434,17 @@ namespace dorvetra
             BW.Write(nTrackNum);                     // 44 - Track number in album
             BW.Seek(4, SeekOrigin.Current);          // 48
             // Only the year is stored here; the full date goes at offset 140.
-            if (dtReleaseDate > DateTime.MinValue) { BW.Write((Int32)dtReleaseDate.Year); } else { BW.Seek(4, SeekOrigin.Current); } // 52
+            if (dtReleaseDate > DateTime.MinValue) { BW.Write(dtReleaseDate.Year); } else { BW.Seek(4, SeekOrigin.Current); } // 52
             BW.Write(nBitrate);                      // 56
             BW.Write(nSamplerate);                   // 60
-            BW.Write((Int32)nVolume);                // 64
+            BW.Write(nVolume);                       // 64
 
             // --------------------------------------------------------
             // 24 unknown bytes.
             // --------------------------------------------------------
             BW.Seek(24, SeekOrigin.Current);         // 68
 
-            BW.Write((Int32)nDiscNum);               // 92 - Disc Number
+            BW.Write(nDiscNum);                      // 92 - Disc Number
 
             BW.Seek(16, SeekOrigin.Current);         // 96
             BW.Write(nTrackDBID);                    // 112 - Database ID
