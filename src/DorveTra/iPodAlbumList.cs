@@ -102,10 +102,10 @@ namespace dorvetra
         /// <param name="BR">The source stream</param>
         protected override void LoadFromBuffer(BinaryReader BR)
         {
-            long nTotalLen;
+            long nStartPos;
             uint i, nCounter, nAlbumLen;
 
-            nTotalLen = BR.BaseStream.Position; // Store total length
+            nStartPos = BR.BaseStream.Position;
 
             if (BR.ReadUInt32() != Constants.MHLA) //mhla
             {
@@ -128,7 +128,7 @@ namespace dorvetra
             }
 
             // Zero only when the magic check failed.
-            nOrigLength = (uint)(BR.BaseStream.Position - nTotalLen);
+            nOrigLength = (uint)(BR.BaseStream.Position - nStartPos);
         }
         #endregion
     }

@@ -15,7 +15,7 @@ namespace dorvetra
         /// 1 tracks, 2 playlists, 4 albums, 6 a second track list; any other type is kept as read.
         /// </summary>
         private uint nType; // nType of dataset
-        internal iPodBase List; // Track list
+        internal iPodBase List; // The track, playlist or album list
         private byte[] byBody = new byte[0]; // Body of a dataset of any other type, as read
         #endregion
         #region Basic methods

@@ -280,7 +280,7 @@ namespace dorvetra
         /// <param name="BR">The source stream</param>
         protected override void LoadFromBuffer(BinaryReader BR)
         {
-            uint i, nType, nStrLen, nCounter1, nCounter2;
+            uint i, nType, nTrackID, nChunkLength, nMHODCount, nMHIPCount;
             byte[] byBuffer;
             iPodTrackItem CurrTrack = null;
 
@@ -295,9 +295,8 @@ namespace dorvetra
 
             nHeaderLength = BR.ReadUInt32();
             nOrigLength = BR.ReadUInt32();
-            nCounter1 = BR.ReadUInt32();
-            nCounter2 = BR.ReadUInt32(); // Number of tracks
-            // nCounter1 counts the mhods, and nCounter2 the mhips.
+            nMHODCount = BR.ReadUInt32();
+            nMHIPCount = BR.ReadUInt32(); // Number of tracks
             Master = BR.ReadByte() == 1;
             byFlags[0] = BR.ReadByte();
             byFlags[1] = BR.ReadByte();
@@ -311,12 +310,12 @@ namespace dorvetra
             // bytes this reaches the end of the header.
             BR.BaseStream.Seek(nHeaderLength - 48, SeekOrigin.Current);
 
-            for (i = 0; i < nCounter1; i++)
+            for (i = 0; i < nMHODCount; i++)
             {
                 // Assume all our mhods are string ones for now.
 
                 BR.BaseStream.Seek(8, SeekOrigin.Current);
-                nStrLen = BR.ReadUInt32();
+                nChunkLength = BR.ReadUInt32();
                 nType = BR.ReadUInt32();
                 if (nType == 1)
                 {
@@ -324,25 +323,25 @@ namespace dorvetra
                     BR.BaseStream.Seek(24, SeekOrigin.Current);
                     // The length must cover the 40-byte header and the text must fit in the
                     // stream; if not, parsing stops with the title unset.
-                    if (nStrLen < 40 ||
-                        nStrLen - 40 > BR.BaseStream.Length - BR.BaseStream.Position)
+                    if (nChunkLength < 40 ||
+                        nChunkLength - 40 > BR.BaseStream.Length - BR.BaseStream.Position)
                     {
                         Console.WriteLine("Found an invalid string length at nOffset = " +
                             BR.BaseStream.Position);
                         return;
                     }
-                    byBuffer = BR.ReadBytes((int)(nStrLen - 40));
+                    byBuffer = BR.ReadBytes((int)(nChunkLength - 40));
                     Title = Encoding.Unicode.GetString(byBuffer);
                 }
                 else
                 {
                     // 16 bytes of the mhod have been read, so skip the rest of it.
-                    BR.BaseStream.Seek(nStrLen - 16, SeekOrigin.Current);
+                    BR.BaseStream.Seek(nChunkLength - 16, SeekOrigin.Current);
                 }
             }
 
             CurrTrack = null;
-            for (i = 0; i < nCounter2; i++) //nCounter2 tells us the # of mhips to read
+            for (i = 0; i < nMHIPCount; i++)
             {
                 if (BR.ReadUInt32() != Constants.MHIP)
                 {
@@ -352,10 +351,10 @@ namespace dorvetra
                 }
 
                 BR.BaseStream.Seek(4, SeekOrigin.Current);
-                nStrLen = BR.ReadUInt32();
+                nChunkLength = BR.ReadUInt32();
                 BR.BaseStream.Seek(12, SeekOrigin.Current);
-                // This field is read as the track ID and matched against TrackID16.
-                nType = BR.ReadUInt32();
+                // The track ID, matched against TrackID16.
+                nTrackID = BR.ReadUInt32();
                 // Tracks must be loaded before playlists for any item to resolve; items with
                 // unknown IDs are dropped.
                 if (RootDB.Tracks != null)
@@ -363,12 +362,12 @@ namespace dorvetra
                     CurrTrack = RootDB.Tracks.Find(
                         delegate(iPodTrackItem Item)
                         {
-                            return Item.TrackID16 == nType;
+                            return Item.TrackID16 == nTrackID;
                         });
                 }
                 // 28 bytes of the mhip have been read; skipping by its total length also passes
                 // over the trailing position mhod.
-                BR.BaseStream.Seek((int)nStrLen - 28, SeekOrigin.Current);
+                BR.BaseStream.Seek((int)nChunkLength - 28, SeekOrigin.Current);
 
                 // Master items are not stored, because the master is always rebuilt from
                 // RootDB.Tracks.

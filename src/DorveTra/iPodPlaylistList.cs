@@ -72,11 +72,11 @@ namespace dorvetra
         /// <param name="BR">The source stream</param>
         protected override void LoadFromBuffer(BinaryReader BR)
         {
-            long nTotalLen;
+            long nStartPos;
             uint i, nCounter;
 
             // Start offset, kept so the byte count can be computed.
-            nTotalLen = BR.BaseStream.Position; // Store total length
+            nStartPos = BR.BaseStream.Position;
 
             if (BR.ReadUInt32() != Constants.MHLP) //mhlp
             {
@@ -106,7 +106,7 @@ namespace dorvetra
             }
 
             // Zero only when the magic check failed.
-            nOrigLength = (uint)(BR.BaseStream.Position - nTotalLen);
+            nOrigLength = (uint)(BR.BaseStream.Position - nStartPos);
         }
         #endregion
     }

@@ -81,10 +81,10 @@ namespace dorvetra
         protected override void LoadFromBuffer(BinaryReader BR)
         {
             uint i, nCounter;
-            long nTotalLen;
+            long nStartPos;
 
             // Keeps the start position, so that nOrigLength is the number of bytes consumed.
-            nTotalLen = BR.BaseStream.Position; // Store total length
+            nStartPos = BR.BaseStream.Position;
 
             if (BR.ReadUInt32() != Constants.MHLT) // mhlt
             {
@@ -115,7 +115,7 @@ namespace dorvetra
 
             // Set on every path except a bad magic, which leaves it zero so the caller sees a
             // failure.
-            nOrigLength = (uint)(BR.BaseStream.Position - nTotalLen);            
+            nOrigLength = (uint)(BR.BaseStream.Position - nStartPos);            
         }
         #endregion
     }
