@@ -175,18 +175,18 @@ class TrackEditorForm : Form
 		tbHeader.BorderStyle = BorderStyle.None;
 		tbHeader.ScrollBars = ScrollBars.Vertical;
 
-		int labelwidth = 15;
+		int labelheight = 15;
 		int labelhalflinespacing = 1;
-		int labelhalffontheight = labelwidth;
+		int labelhalffontheight = labelheight;
 		int mediatabxstart = 270, mediatabwidth = 180;
 		int mediatabynext = 10;
 
 		Color MagicColour = Color.Indigo;
 
 		lbTitle.Location = new Point(30, mediatabynext);
-		lbTitle.Height = labelwidth;
+		lbTitle.Height = labelheight;
 		lbTitle.Text = "Title:";
-		mediatabynext += labelwidth + labelhalflinespacing;
+		mediatabynext += labelheight + labelhalflinespacing;
 		// Each checkbox sits 20px left of its field and 2px higher, in the margin kept at x=30 for
 		// batch mode.
 		chTitle.Location = new Point(30 - 20, mediatabynext - 2);
@@ -196,9 +196,9 @@ class TrackEditorForm : Form
 		mediatabynext += 30;
 
 		lbArtist.Location = new Point(30, mediatabynext);
-		lbArtist.Height = labelwidth;
+		lbArtist.Height = labelheight;
 		lbArtist.Text = "Artist:";
-		mediatabynext += labelwidth + labelhalflinespacing;
+		mediatabynext += labelheight + labelhalflinespacing;
 		chArtist.Location = new Point(30 - 20, mediatabynext - 2);
 		chArtist.Width = 15;
 		tbArtist.Location = new Point(30, mediatabynext);
@@ -206,9 +206,9 @@ class TrackEditorForm : Form
 		mediatabynext += 30;
 
 		lbAlbum.Location = new Point(30, mediatabynext);
-		lbAlbum.Height = labelwidth;
+		lbAlbum.Height = labelheight;
 		lbAlbum.Text = "Album:";
-		mediatabynext += labelwidth + labelhalflinespacing;
+		mediatabynext += labelheight + labelhalflinespacing;
 		chAlbum.Location = new Point(30 - 20, mediatabynext - 2);
 		chAlbum.Width = 15;
 		tbAlbum.Location = new Point(30, mediatabynext);
@@ -216,9 +216,9 @@ class TrackEditorForm : Form
 		mediatabynext += 30;
 
 		lbAlbumArtist.Location = new Point(30, mediatabynext);
-		lbAlbumArtist.Height = labelwidth;
+		lbAlbumArtist.Height = labelheight;
 		lbAlbumArtist.Text = "Album Artist:";
-		mediatabynext += labelwidth + labelhalflinespacing;
+		mediatabynext += labelheight + labelhalflinespacing;
 		chAlbumArtist.Location = new Point(30 - 20, mediatabynext - 2);
 		chAlbumArtist.Width = 15;
 		tbAlbumArtist.Location = new Point(30, mediatabynext);
@@ -226,9 +226,9 @@ class TrackEditorForm : Form
 		mediatabynext += 30;
 
 		lbComposer.Location = new Point(30, mediatabynext);
-		lbComposer.Height = labelwidth;
+		lbComposer.Height = labelheight;
 		lbComposer.Text = "Composer:";
-		mediatabynext += labelwidth + labelhalflinespacing;
+		mediatabynext += labelheight + labelhalflinespacing;
 		chComposer.Location = new Point(30 - 20, mediatabynext - 2);
 		chComposer.Width = 15;
 		tbComposer.Location = new Point(30, mediatabynext);
@@ -237,9 +237,9 @@ class TrackEditorForm : Form
 		mediatabynext = 10;
 
 		lbGenre.Location = new Point(mediatabxstart, mediatabynext);
-		lbGenre.Height = labelwidth;
+		lbGenre.Height = labelheight;
 		lbGenre.Text = "Genre:";
-		mediatabynext += labelwidth + labelhalflinespacing;
+		mediatabynext += labelheight + labelhalflinespacing;
 		chGenre.Location = new Point(mediatabxstart - 20, mediatabynext - 2);
 		chGenre.Width = 15;
 		tbGenre.Location = new Point(mediatabxstart, mediatabynext);
@@ -247,41 +247,41 @@ class TrackEditorForm : Form
 		mediatabynext += 30;
 
 		lbTrackNum.Location = new Point(mediatabxstart, mediatabynext);
-		lbTrackNum.Size = new Size(70, labelwidth);
+		lbTrackNum.Size = new Size(70, labelheight);
 		lbTrackNum.Text = "Track #:";
-		chTrackNum.Location = new Point(mediatabxstart - 20, mediatabynext + labelwidth + labelhalflinespacing - 2);
+		chTrackNum.Location = new Point(mediatabxstart - 20, mediatabynext + labelheight + labelhalflinespacing - 2);
 		chTrackNum.Width = 15;
-		tbTrackNum.Location = new Point(mediatabxstart, mediatabynext + labelwidth + labelhalflinespacing);
+		tbTrackNum.Location = new Point(mediatabxstart, mediatabynext + labelheight + labelhalflinespacing);
 		tbTrackNum.Width = 40;
 
 		lbDiscNum.Location = new Point(mediatabxstart + 70, mediatabynext);
-		lbDiscNum.Size = new Size(70, labelwidth);
+		lbDiscNum.Size = new Size(70, labelheight);
 		lbDiscNum.Text = "Disc #:";
-		chDiscNum.Location = new Point(mediatabxstart + 70 - 20, mediatabynext + labelwidth + labelhalflinespacing - 2);
+		chDiscNum.Location = new Point(mediatabxstart + 70 - 20, mediatabynext + labelheight + labelhalflinespacing - 2);
 		chDiscNum.Width = 15;
-		tbDiscNum.Location = new Point(mediatabxstart + 70, mediatabynext + labelwidth + labelhalflinespacing);
+		tbDiscNum.Location = new Point(mediatabxstart + 70, mediatabynext + labelheight + labelhalflinespacing);
 		tbDiscNum.Width = 40;
 
 		lbDate.Location = new Point(mediatabxstart + 140, mediatabynext);
-		lbDate.Size = new Size(70, labelwidth);
+		lbDate.Size = new Size(70, labelheight);
 		lbDate.Text = "Year:";
-		chDate.Location = new Point(mediatabxstart + 140 - 20, mediatabynext + labelwidth + labelhalflinespacing - 2);
+		chDate.Location = new Point(mediatabxstart + 140 - 20, mediatabynext + labelheight + labelhalflinespacing - 2);
 		chDate.Width = 15;
-		tbDate.Location = new Point(mediatabxstart + 140, mediatabynext + labelwidth + labelhalflinespacing);
+		tbDate.Location = new Point(mediatabxstart + 140, mediatabynext + labelheight + labelhalflinespacing);
 		tbDate.Width = 40;
 
-		mediatabynext += labelwidth + labelhalflinespacing + 30;
+		mediatabynext += labelheight + labelhalflinespacing + 30;
 
 		lbMediaType.Location = new Point(mediatabxstart, mediatabynext);
-		lbMediaType.Height = labelwidth;
+		lbMediaType.Height = labelheight;
 		lbMediaType.Text = "Media type:";
-		chMediaType.Location = new Point(mediatabxstart - 20, mediatabynext + labelwidth + labelhalflinespacing - 2);
+		chMediaType.Location = new Point(mediatabxstart - 20, mediatabynext + labelheight + labelhalflinespacing - 2);
 		chMediaType.Width = 15;
 
 		foreach (object[] type in MediaTypes)
 			cbMediaType.Items.Add((string)type[1]);
 		cbMediaType.DropDownStyle = ComboBoxStyle.DropDownList;
-		cbMediaType.Location = new Point(mediatabxstart, mediatabynext + labelwidth + labelhalflinespacing);
+		cbMediaType.Location = new Point(mediatabxstart, mediatabynext + labelheight + labelhalflinespacing);
 		cbMediaType.Width = 100;
 
 		int sorttabxstart = 30, sorttabwidth = 180, sortlabelwidth = 68;
@@ -290,14 +290,14 @@ class TrackEditorForm : Form
 		Label lbSortingTitle = new Label();
 
 		lbSortingTitle.Location = new Point(sorttabxstart, sorttabynext);
-		lbSortingTitle.Height = labelwidth;
+		lbSortingTitle.Height = labelheight;
 		lbSortingTitle.Width = sortlabelwidth;
 		lbSortingTitle.Text = "Title:";
 
 		lbSortingTitleHelper.Location = new Point(sorttabxstart + sortlabelwidth, sorttabynext);
 		lbSortingTitleHelper.ForeColor = MagicColour;
 		lbSortingTitleHelper.Width = sorttabwidth - sortlabelwidth;
-		lbSortingTitleHelper.Height = labelwidth;
+		lbSortingTitleHelper.Height = labelheight;
 		// Mnemonics are off so an ampersand in a tag is shown as typed rather than treated as an
 		// access key.
 		lbSortingTitleHelper.UseMnemonic = false;
@@ -306,7 +306,7 @@ class TrackEditorForm : Form
 		lbSortingTitleHelper.DoubleClick += delegate(object s, EventArgs e)
 		{ tbSortingTitle.Text = lbSortingTitleHelper.Text; };
 
-		sorttabynext += labelwidth + labelhalflinespacing;
+		sorttabynext += labelheight + labelhalflinespacing;
 		chSortingTitle.Location = new Point(sorttabxstart - 20, sorttabynext - 2);
 		chSortingTitle.Width = 15;
 		tbSortingTitle.Location = new Point(sorttabxstart, sorttabynext);
@@ -316,21 +316,21 @@ class TrackEditorForm : Form
 		Label lbSortingArtist = new Label();
 
 		lbSortingArtist.Location = new Point(sorttabxstart, sorttabynext);
-		lbSortingArtist.Height = labelwidth;
+		lbSortingArtist.Height = labelheight;
 		lbSortingArtist.Width = sortlabelwidth;
 		lbSortingArtist.Text = "Artist:";
 
 		lbSortingArtistHelper.Location = new Point(sorttabxstart + sortlabelwidth, sorttabynext);
 		lbSortingArtistHelper.ForeColor = MagicColour;
 		lbSortingArtistHelper.Width = sorttabwidth - sortlabelwidth;
-		lbSortingArtistHelper.Height = labelwidth;
+		lbSortingArtistHelper.Height = labelheight;
 		lbSortingArtistHelper.UseMnemonic = false;
 		lbSortingArtistHelper.TextAlign = ContentAlignment.TopRight;
 		lbSortingArtistHelper.AutoEllipsis = true;
 		lbSortingArtistHelper.DoubleClick += delegate(object s, EventArgs e)
 		{ tbSortingArtist.Text = lbSortingArtistHelper.Text; };
 
-		sorttabynext += labelwidth + labelhalflinespacing;
+		sorttabynext += labelheight + labelhalflinespacing;
 		chSortingArtist.Location = new Point(sorttabxstart - 20, sorttabynext - 2);
 		chSortingArtist.Width = 15;
 		tbSortingArtist.Location = new Point(sorttabxstart, sorttabynext);
@@ -340,21 +340,21 @@ class TrackEditorForm : Form
 		Label lbSortingAlbum = new Label();
 
 		lbSortingAlbum.Location = new Point(sorttabxstart, sorttabynext);
-		lbSortingAlbum.Height = labelwidth;
+		lbSortingAlbum.Height = labelheight;
 		lbSortingAlbum.Width = sortlabelwidth;
 		lbSortingAlbum.Text = "Album:";
 
 		lbSortingAlbumHelper.Location = new Point(sorttabxstart + sortlabelwidth, sorttabynext);
 		lbSortingAlbumHelper.ForeColor = MagicColour;
 		lbSortingAlbumHelper.Width = sorttabwidth - sortlabelwidth;
-		lbSortingAlbumHelper.Height = labelwidth;
+		lbSortingAlbumHelper.Height = labelheight;
 		lbSortingAlbumHelper.UseMnemonic = false;
 		lbSortingAlbumHelper.TextAlign = ContentAlignment.TopRight;
 		lbSortingAlbumHelper.AutoEllipsis = true;
 		lbSortingAlbumHelper.DoubleClick += delegate(object s, EventArgs e)
 		{ tbSortingAlbum.Text = lbSortingAlbumHelper.Text; };
 
-		sorttabynext += labelwidth + labelhalflinespacing;
+		sorttabynext += labelheight + labelhalflinespacing;
 		chSortingAlbum.Location = new Point(sorttabxstart - 20, sorttabynext - 2);
 		chSortingAlbum.Width = 15;
 		tbSortingAlbum.Location = new Point(sorttabxstart, sorttabynext);
@@ -364,21 +364,21 @@ class TrackEditorForm : Form
 		Label lbSortingAlbumArtist = new Label();
 
 		lbSortingAlbumArtist.Location = new Point(sorttabxstart, sorttabynext);
-		lbSortingAlbumArtist.Height = labelwidth;
+		lbSortingAlbumArtist.Height = labelheight;
 		lbSortingAlbumArtist.Width = sortlabelwidth;
 		lbSortingAlbumArtist.Text = "Album Artist:";
 
 		lbSortingAlbumArtistHelper.Location = new Point(sorttabxstart + sortlabelwidth, sorttabynext);
 		lbSortingAlbumArtistHelper.ForeColor = MagicColour;
 		lbSortingAlbumArtistHelper.Width = sorttabwidth - sortlabelwidth;
-		lbSortingAlbumArtistHelper.Height = labelwidth;
+		lbSortingAlbumArtistHelper.Height = labelheight;
 		lbSortingAlbumArtistHelper.UseMnemonic = false;
 		lbSortingAlbumArtistHelper.TextAlign = ContentAlignment.TopRight;
 		lbSortingAlbumArtistHelper.AutoEllipsis = true;
 		lbSortingAlbumArtistHelper.DoubleClick += delegate(object s, EventArgs e)
 		{ tbSortingAlbumArtist.Text = lbSortingAlbumArtistHelper.Text; };
 
-		sorttabynext += labelwidth + labelhalflinespacing;
+		sorttabynext += labelheight + labelhalflinespacing;
 		chSortingAlbumArtist.Location = new Point(sorttabxstart - 20, sorttabynext - 2);
 		chSortingAlbumArtist.Width = 15;
 		tbSortingAlbumArtist.Location = new Point(sorttabxstart, sorttabynext);
@@ -388,21 +388,21 @@ class TrackEditorForm : Form
 		Label lbSortingComposer = new Label();
 
 		lbSortingComposer.Location = new Point(sorttabxstart, sorttabynext);
-		lbSortingComposer.Height = labelwidth;
+		lbSortingComposer.Height = labelheight;
 		lbSortingComposer.Width = sortlabelwidth;
 		lbSortingComposer.Text = "Composer:";
 
 		lbSortingComposerHelper.Location = new Point(sorttabxstart + sortlabelwidth, sorttabynext);
 		lbSortingComposerHelper.ForeColor = MagicColour;
 		lbSortingComposerHelper.Width = sorttabwidth - sortlabelwidth;
-		lbSortingComposerHelper.Height = labelwidth;
+		lbSortingComposerHelper.Height = labelheight;
 		lbSortingComposerHelper.UseMnemonic = false;
 		lbSortingComposerHelper.TextAlign = ContentAlignment.TopRight;
 		lbSortingComposerHelper.AutoEllipsis = true;
 		lbSortingComposerHelper.DoubleClick += delegate(object s, EventArgs e)
 		{ tbSortingComposer.Text = lbSortingComposerHelper.Text; };
 
-		sorttabynext += labelwidth + labelhalflinespacing;
+		sorttabynext += labelheight + labelhalflinespacing;
 		chSortingComposer.Location = new Point(sorttabxstart - 20, sorttabynext - 2);
 		chSortingComposer.Width = 15;
 		tbSortingComposer.Location = new Point(sorttabxstart, sorttabynext);
@@ -436,13 +436,13 @@ class TrackEditorForm : Form
 
 		lbAlbumArtFromID = new Label();
 		lbAlbumArtFromID.Location = new Point(0, 70);
-		lbAlbumArtFromID.Size = new Size(100, labelwidth);
+		lbAlbumArtFromID.Size = new Size(100, labelheight);
 		lbAlbumArtFromID.Text = "Same as (ID):";
 		tbAlbumArtFromID = new IntegerTextBox();
-		tbAlbumArtFromID.Location = new Point(0, 70 + labelwidth + 4);
+		tbAlbumArtFromID.Location = new Point(0, 70 + labelheight + 4);
 		tbAlbumArtFromID.Size = new Size(45, 25);
 		buAlbumArtFromID = new Button();
-		buAlbumArtFromID.Location = new Point(50, 70 + labelwidth + 2);
+		buAlbumArtFromID.Location = new Point(50, 70 + labelheight + 2);
 		buAlbumArtFromID.Size = new Size(50, 25);
 		buAlbumArtFromID.Text = "Fetch";
 		buAlbumArtFromID.Click += new EventHandler(buAlbumArtFromID_Click);
@@ -483,7 +483,7 @@ class TrackEditorForm : Form
 
 		lbArtBrowserDirections = new Label();
 		lbArtBrowserDirections.Location = new Point(10, 40);
-		lbArtBrowserDirections.Size = new Size(120, labelwidth);
+		lbArtBrowserDirections.Size = new Size(120, labelheight);
 		lbArtBrowserDirections.TextAlign = ContentAlignment.MiddleCenter;
 		lbArtBrowserDirections.Text = "Double-click to select";
 
@@ -493,41 +493,41 @@ class TrackEditorForm : Form
 
 
 
-		int label2tabxstart = 30, node2tabwidth = 180;
-		int label2tabynext = 10;
+		int arcanetabxstart = 30, arcanetabwidth = 180;
+		int arcanetabynext = 10;
 
-		Label lbPainTitle = new Label();
-		lbPainTitle.Location = new Point(label2tabxstart, label2tabynext);
-		lbPainTitle.Height = labelwidth;
-		lbPainTitle.Width = 400;
-		lbPainTitle.Text = "Warning: modify these values at your own peril.";
+		Label lbWarning = new Label();
+		lbWarning.Location = new Point(arcanetabxstart, arcanetabynext);
+		lbWarning.Height = labelheight;
+		lbWarning.Width = 400;
+		lbWarning.Text = "Warning: modify these values at your own peril.";
 
-		label2tabynext += labelhalffontheight * 2 + labelhalflinespacing;
+		arcanetabynext += labelhalffontheight * 2 + labelhalflinespacing;
 		Label lbLocation = new Label();
-		lbLocation.Location = new Point(label2tabxstart, label2tabynext);
-		lbLocation.Height = labelwidth;
+		lbLocation.Location = new Point(arcanetabxstart, arcanetabynext);
+		lbLocation.Height = labelheight;
 		lbLocation.Text = "Location:";
 		tbLocation = new STextBox();
-		label2tabynext += labelhalffontheight + labelhalflinespacing;
-		tbLocation.Location = new Point(label2tabxstart, label2tabynext);
-		tbLocation.Width = node2tabwidth;
-		label2tabynext += 30;
+		arcanetabynext += labelhalffontheight + labelhalflinespacing;
+		tbLocation.Location = new Point(arcanetabxstart, arcanetabynext);
+		tbLocation.Width = arcanetabwidth;
+		arcanetabynext += 30;
 
 		Label lbLength_ms = new Label();
-		lbLength_ms.Location = new Point(label2tabxstart, label2tabynext);
-		lbLength_ms.Height = labelwidth;
+		lbLength_ms.Location = new Point(arcanetabxstart, arcanetabynext);
+		lbLength_ms.Height = labelheight;
 		lbLength_ms.Text = "Length (ms):";
 		tbLength_ms = new IntegerTextBox();
-		label2tabynext += labelhalffontheight + labelhalflinespacing;
-		tbLength_ms.Location = new Point(label2tabxstart, label2tabynext);
-		tbLength_ms.Width = node2tabwidth / 2;
+		arcanetabynext += labelhalffontheight + labelhalflinespacing;
+		tbLength_ms.Location = new Point(arcanetabxstart, arcanetabynext);
+		tbLength_ms.Width = arcanetabwidth / 2;
 
-		label2tabynext = 10 + labelhalffontheight * 2 + labelhalflinespacing;
+		arcanetabynext = 10 + labelhalffontheight * 2 + labelhalflinespacing;
 		Label lbVolume = new Label();
-		lbVolume.Location = new Point(mediatabxstart, label2tabynext);
-		lbVolume.Height = labelwidth;
+		lbVolume.Location = new Point(mediatabxstart, arcanetabynext);
+		lbVolume.Height = labelheight;
 		lbVolume.Text = "Volume: (0)";
-		label2tabynext += labelhalffontheight + labelhalflinespacing;
+		arcanetabynext += labelhalffontheight + labelhalflinespacing;
 		trbVolume = new TrackBar();
 		// Volume is a signed adjustment of up to 255 either way around 0. The Zero button resets
 		// it.
@@ -536,7 +536,7 @@ class TrackEditorForm : Form
 		trbVolume.SmallChange = 1;
 		trbVolume.TickStyle = TickStyle.Both;
 		trbVolume.TickFrequency = 0;
-		trbVolume.Location = new Point(mediatabxstart, label2tabynext);
+		trbVolume.Location = new Point(mediatabxstart, arcanetabynext);
 		trbVolume.Width = 120;
 		trbVolume.Height = trbVolume.MinimumSize.Height;
 		trbVolume.ValueChanged += new EventHandler(delegate(object s, EventArgs e)
@@ -544,7 +544,7 @@ class TrackEditorForm : Form
 			lbVolume.Text = "Volume: (" + trbVolume.Value + ")";
 		});
 		buVolumeReset = new Button();
-		buVolumeReset.Location = new Point(mediatabxstart + 125, label2tabynext + 8);
+		buVolumeReset.Location = new Point(mediatabxstart + 125, arcanetabynext + 8);
 		buVolumeReset.Size = new Size(55, 24);
 		buVolumeReset.Text = "Zero";
 		buVolumeReset.Click += new EventHandler(delegate(object s, EventArgs e)
@@ -597,7 +597,7 @@ class TrackEditorForm : Form
 			pArtPanel1, pArtPanel2 });
 
 		tcTabs.TabPages[3].Controls.AddRange(new Control[] { 
-			lbPainTitle, lbLocation, tbLocation, lbLength_ms, tbLength_ms, 
+			lbWarning, lbLocation, tbLocation, lbLength_ms, tbLength_ms, 
 			lbVolume, trbVolume, buVolumeReset
 		});
 
